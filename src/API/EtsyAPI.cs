@@ -21,10 +21,10 @@ namespace OrderSupport.API
     /// Calls the marketplace's v3 API for the single shop described by taikhoan. Every call except
     /// GetNewToken requires jNewToken to hold an access_token first.
     /// </summary>
-    class EtsyAPI
+    public class EtsyAPI
     {
         /// <summary>
-        /// The code reads the "client_id" and "shop_id" properties from this object.
+        /// The code reads the "client_id", "shop_id" and "refresh_token" properties from this object.
         /// </summary>
         public JObject taikhoan;
         /// <summary>
@@ -48,7 +48,7 @@ namespace OrderSupport.API
             headers.Add(header);
 
             string url = "https://api.etsy.com/v3/public/oauth/token";
-            string data = string.Format("grant_type=refresh_token&client_id={0}&refresh_token={1}", taikhoan, taikhoan);
+            string data = string.Format("grant_type=refresh_token&client_id={0}&refresh_token={1}", taikhoan["client_id"], taikhoan["refresh_token"]);
             string res = libRequest.PostFormData(url, data, headers, null);
             // If res is not JSON, for example an exception message from libRequest,
             // deserialization throws here.
