@@ -14,8 +14,9 @@ namespace OrderSupport.Tests
     /// </summary>
     public class EtsyAPITests : IDisposable
     {
-        private readonly JObject shop = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "shop.json")));
-        private readonly EtsyStub stub = new EtsyStub(Path.Combine(AppContext.BaseDirectory, "shop.json"));
+        private static readonly string shopFile = Path.Combine(AppContext.BaseDirectory, "shop.json");
+        private readonly JObject shop = JObject.Parse(File.ReadAllText(shopFile));
+        private readonly EtsyStub stub = new EtsyStub(shopFile);
         private readonly EtsyAPI api = new EtsyAPI();
 
         public EtsyAPITests()
