@@ -62,8 +62,10 @@ namespace OrderSupport.Tests
         public void GetImage_ReturnsTheFullSizeUrl_OrEmptyForAnUnknownImage()
         {
             api.GetNewToken();
+            api.GetListReceipts();
             Assert.Equal("https://images.example/il_fullxfull.9002.jpg", api.GetImage("7002", "9002"));
             Assert.Equal("", api.GetImage("7002", "9999"));
+            Assert.Equal(2, api.receipts.count);
         }
 
         [Fact]

@@ -112,7 +112,6 @@ namespace OrderSupport.API
 
         public string GetImage(string listing_id, string listing_image_id)
         {
-            receipts = new clsEtsyReceipts();
             if (!jNewToken.ContainsKey("access_token"))
                 return "";
 
@@ -169,10 +168,8 @@ namespace OrderSupport.API
             headers.Add(header2);
 
             string url = string.Format("https://openapi.etsy.com/v3/application/shops/{0}/receipts/{1}/tracking", taikhoan["shop_id"], order["order_number"]);
-            // The values are inserted without URL-encoding, so a '&' or '=' in a tracking code or
-            // carrier name would split the form fields. send_bcc=true asks the API to copy the
-            // shipping email to the seller.
-            string data = string.Format("tracking_code={0}&carrier_name={1}&send_bcc=true&note_to_buyer=Your order is being shipped", order["tracking_id"], order["tracking_company"]);
+            // send_bcc=true asks the API to copy the shipping email to the seller.
+            string data = string.Format("tracking_code={0}&carrier_name={1}&send_bcc=true&note_to_buyer=Your order is being shipped", System.Net.WebUtility.UrlEncode((string)order["tracking_id"]), System.Net.WebUtility.UrlEncode((string)order["tracking_company"]));
             string res = libRequest.PostFormData(url, data, headers, null);
 
             return res;
